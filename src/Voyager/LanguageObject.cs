@@ -135,8 +135,8 @@ namespace Voyager {
             }),
         };
 
-        // Location of the language string memory
-        public const int m_LANG_AREA_BASE = 2621*1024;              
+        // Location of the language string memory, where the double-width fonts end (0x280000)
+        public const int m_LANG_AREA_BASE = 2621440;
         /// <summary>
         /// Programmed flag byte. It stays 0xFF on a blank chip and FinaliseStructure sets it to
         /// 0x00.
