@@ -115,6 +115,7 @@ namespace Voyager_Download
       this.pImage.Size = new Size(600, 240);
       this.pImage.TabIndex = 0;
       this.pImage.MouseClick += new MouseEventHandler(this.pImage_MouseClick);
+      this.FormClosing += new FormClosingEventHandler(this.Executable_FormClosing);
       
       this.pbProgress.Location = new Point(12, 260);
       this.pbProgress.Name = "pbProgress";
