@@ -429,6 +429,11 @@ int GetOverlappedResult(intptr_t hFile, void *pOverlapped, int32_t *pnTransferre
     return 0;
 }
 
+int CloseHandle(intptr_t hObject)
+{
+    return 1;
+}
+
 int32_t CancelIo(intptr_t hFile)
 {
     return 1;
