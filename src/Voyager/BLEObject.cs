@@ -102,9 +102,11 @@ namespace Voyager
                      // Widened to 64 bits so a record near the buffer end cannot wrap the sum.
                      if( (UInt64)(uDataFieldAddress - m_uProgramFlashBase) + (UInt64)nDataFieldByteCount > (UInt64)m_acMemory.Length ) return false;
 
-                     if( uDataFieldAddress + nDataFieldByteCount - 1 > m_uMaxAddress )
+                     // The end kept is the address after the last byte, which the rounding below
+                     // and GetUsableArea take it for.
+                     if( uDataFieldAddress + nDataFieldByteCount > m_uMaxAddress )
                      {
-                        m_uMaxAddress = (UInt32)(uDataFieldAddress + nDataFieldByteCount - 1);
+                        m_uMaxAddress = (UInt32)(uDataFieldAddress + nDataFieldByteCount);
                      }
 
                      for (UInt32 i = 0; i < nDataFieldByteCount; ++i)
@@ -129,6 +131,9 @@ namespace Voyager
             }
          }
 
+         // A file with no data in the application area has nothing to program.
+         if( m_uMaxAddress == 0 ) return false;
+
          // Rounds up to a multiple of 0x100; e.g. 0x1D0012F3 becomes 0x1D001300.
          if( m_uMaxAddress % 0x100 != 0 ) m_uMaxAddress = (UInt32)((m_uMaxAddress / 0x100 + 1 ) * 0x100);
 
@@ -138,7 +143,6 @@ namespace Voyager
       public void GetUsableArea(out UInt32 uOffset, out UInt32 uLength, out UInt32 uStartAddress)
       {
          uOffset = m_uMainAppOffset;
-         // If no data record was kept, m_uMaxAddress is 0 and this subtraction wraps.
          uLength = (UInt32)(m_uMaxAddress - m_uProgramFlashBase - m_uMainAppOffset);
          uStartAddress = m_uProgramFlashBase;
       }

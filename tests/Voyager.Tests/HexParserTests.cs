@@ -57,6 +57,12 @@ namespace Voyager.Tests
             Assert.Equal(0x100u, uLength);
             Assert.Equal(0x1D000000u, uStartAddress);
 
+            // A last byte at a page's first address takes in that whole page
+            BLEObject boPageStart = new BLEObject();
+            Assert.True(boPageStart.TryParse(Hex(Record(4, 0, 0x1D, 0x00), Record(0, 0x1100, 0xAB))));
+            boPageStart.GetUsableArea(out uOffset, out uLength, out uStartAddress);
+            Assert.Equal(0x200u, uLength);
+
             Assert.False(new BLEObject().TryParse(Hex(Record(4, 0, 0x1D, 0x00), Record(0, 0x1000, Bytes(1, 17)))));
         }
     }
