@@ -33,7 +33,7 @@ namespace Voyager
                 while( readFile.Peek() >= 0 )
                 {
                     string Line        = readFile.ReadLine();
-                    char[] Line_buffer = Line.ToCharArray();
+                    char[] Line_buffer = Line.ToUpper().ToCharArray();
                     byte[] LineConvert = new byte[Line_buffer.Length];
                     for( int I = 1; I < Line_buffer.Length; I++ )
                     {
@@ -46,8 +46,18 @@ namespace Voyager
                         LineConvert[I-1] = (byte) tmp;
                     }
                 
+                    // A record needs the mark, count, address and type characters, then its data
+                    if( Line_buffer.Length < 9 )
+                    {
+                        return( false );
+                    }
+
                     // Byte Count
                     int nByteCount = (int)( LineConvert[0] << 4) + (int) LineConvert[1];
+                    if( Line_buffer.Length < 9 + nByteCount * 2 )
+                    {
+                        return( false );
+                    }
                     // Address
                     int nAddress = (int)( LineConvert[2] << 12 ) + (int)( LineConvert[3] << 8 ) + (int)( LineConvert[4] << 4 ) + (int)(LineConvert[5]);
                     nAddress += addr_offset;
@@ -76,7 +86,7 @@ namespace Voyager
                                 break;
                             }
                         }
-                        else if(nAddress >= (m_nBootTypeByte))
+                        else if(nAddress + nByteCount > m_nBootTypeByte)
                         {
                             if( nAddress != 0X1fff8 )
                             {
