@@ -322,17 +322,20 @@ namespace Voyager {
         public bool TryParse(string strFileName, string strOverride) {
             FileStream fsLanguage = new FileStream(strFileName, FileMode.Open);
             FileStream fsOverride = null;
-            if (strOverride != null) {
-                fsOverride = new FileStream(strOverride, FileMode.Open);
-            }
+            try {
+                if (strOverride != null) {
+                    fsOverride = new FileStream(strOverride, FileMode.Open);
+                }
 
-            bool bReturn = TryParse(fsLanguage, fsOverride);
-
-            fsLanguage.Dispose();
-            if (fsOverride != null) {
-                fsOverride.Dispose();
+                bool bReturn = TryParse(fsLanguage, fsOverride);
+                return bReturn;
             }
-            return bReturn;
+            finally {
+                fsLanguage.Dispose();
+                if (fsOverride != null) {
+                    fsOverride.Dispose();
+                }
+            }
         }
         
         /// <summary>
@@ -357,14 +360,21 @@ namespace Voyager {
 
             // Strings must be written before sensor structures. AddLanguageStrings moves
             // m_nData_NextFree past the fixed tables that the sensor code indexes into.
-            AddLanguageStrings(ref la);
+            try {
+                AddLanguageStrings(ref la);
 
-            AddSensorOverrideStructures(ref la);
+                AddSensorOverrideStructures(ref la);
+            }
+            catch (IndexOutOfRangeException) {
+                // Past the spare bytes too: the memory is as full as the check below finds it
+                m_nData_NextFree = m_LANG_CHIPSIZE;
+            }
 
             // Checked after writing. The spare bytes beyond the chip size absorb the overrun, and
-            // a failure here leaves this language out of the pointer table.
+            // a failure here leaves this language out of the pointer table and its space free.
             if (m_nData_NextFree >= m_LANG_CHIPSIZE) {
                 MessageBox.Show("The memory is full");
+                m_nData_NextFree = m_nData_LanguageBase;
                 return false;
             }
 
@@ -399,8 +409,8 @@ namespace Voyager {
                                 int nIndex;
                                 int nSpace = strLine.IndexOf(' ');
                                 // The index is the text between the leading letter and the first
-                                // space. For `L12 "Hi"` this gives "12".
-                                strValue = strLine.Substring(1, nSpace - 1);
+                                // space. For `L12 "Hi"` this gives "12"; with no space it is empty.
+                                strValue = nSpace < 0 ? "" : strLine.Substring(1, nSpace - 1);
                                 if (!int.TryParse(strValue, out nIndex)) {
                                     MessageBox.Show("There is an error in the language file\n" + strLine);
                                     return false;
@@ -661,6 +671,12 @@ namespace Voyager {
                                     sod = new SensorOverrideDetails();
                                     sod.m_nNumRanges = nNumber;
                                 }
+                                else if (sod == null && (0 == string.Compare(strCommand, "Caltable", true)
+                                    || 0 == string.Compare(strCommand, "GeneralString", true)
+                                    || 0 == string.Compare(strCommand, "Range", true))) {
+                                    MessageBox.Show("There is an error in the SensorID file\n" + strLine);
+                                    return false;
+                                }
                                 else if (0 == string.Compare(strCommand, "Caltable", true)) {
                                     if (nComma0 < 0 || nComma1 < 0) {
                                         MessageBox.Show("There is an error in the SensorID file\n" + strLine);
@@ -676,9 +692,9 @@ namespace Voyager {
                                         return false;
                                     }
                                     // 2048 is the highest slot in the sensor pointer table.
-                                    if (nNumber >= m_LANG_AREA_SENSORID_SIZE) {
+                                    if (nNumber < 0 || nNumber >= m_LANG_AREA_SENSORID_SIZE) {
                                         MessageBox.Show("There is an error in the SensorID file\n" + strLine
-                                            + "\nSensor IDs cannot be above " + (m_LANG_AREA_SENSORID_SIZE - 1).ToString());
+                                            + "\nSensor IDs cannot be below 0 or above " + (m_LANG_AREA_SENSORID_SIZE - 1).ToString());
                                         return false;
                                     }
                                     sod.m_alnSensorIDs.Add(nNumber);
@@ -709,12 +725,15 @@ namespace Voyager {
             // An N-range block needs N names, N units, N range strings and a non-empty general
             // string.
             foreach (SensorOverrideDetails sodTemp in la.m_alSensorOverrideDetails) {
+                // A block without Caltable lines has no ID to name in the messages
+                string strID = sodTemp.m_alnSensorIDs.Count == 0 ? "no ID"
+                    : "the ID " + ((int)sodTemp.m_alnSensorIDs[0]).ToString();
                 if (sodTemp.m_nNumRanges == 1) {
                     if (sodTemp.m_alstrNameStrings.Count != 1 ||
                         sodTemp.m_alstrUnitStrings.Count != 1 ||
                         sodTemp.m_alnSensorIDs.Count != 1) {
-                        MessageBox.Show("There definition in the SensorID file containing the ID "
-                            + ((int)sodTemp.m_alnSensorIDs[0]).ToString()
+                        MessageBox.Show("There definition in the SensorID file containing "
+                            + strID
                              + " has ranges set to 1 but not 1 name and unit string");
                         return false;
                     }
@@ -723,14 +742,14 @@ namespace Voyager {
                     if (sodTemp.m_alstrNameStrings.Count != sodTemp.m_nNumRanges ||
                         sodTemp.m_alstrUnitStrings.Count != sodTemp.m_nNumRanges ||
                         sodTemp.m_alstrRangestrings.Count != sodTemp.m_nNumRanges) {
-                        MessageBox.Show("There definition in the SensorID file containing the ID "
-                            + ((int)sodTemp.m_alnSensorIDs[0]).ToString()
+                        MessageBox.Show("There definition in the SensorID file containing "
+                            + strID
                              + " doesn't have the same number of strings as the defined number of ranges");
                         return false;
                     }
                     if (string.IsNullOrEmpty(sodTemp.m_strGeneralString)) {
-                        MessageBox.Show("The definition in the SensorID file containing the ID "
-                            + ((int)sodTemp.m_alnSensorIDs[0]).ToString()
+                        MessageBox.Show("The definition in the SensorID file containing "
+                            + strID
                              + " doesn't have the General String defined");
                         return false;
                     }
