@@ -113,6 +113,11 @@ namespace Voyager
                     }
                 } // end while
             }
+            // A file with no data in the program area has nothing to program.
+            if( m_nMaxAddress == 0 )
+            {
+                return( false );
+            }
             // now can figure out length in 64 bytes pages.
             m_nMaxAddress = ( ( m_nMaxAddress / 64 ) + 1 ) * 64;
             return( true );
