@@ -155,10 +155,11 @@ namespace Voyager_Download
       smFirmware = OnLoad_FindResourceStream("VG_Firmware.X.production.hex");
       smConfig = OnLoad_FindResourceStream("ConfigFile.txt");
 
-      // Any parse failure returns before the worker starts, so the form stays on screen with no
-      // picture and no progress, and nothing is sent to the unit.
+      // Any parse failure returns before the worker starts, so nothing is sent to the unit; the
+      // run counts as failed, and with a parameter the form closes.
       if(!m_foMain.TryParse(smFirmware))
       {
+        OnLoad_Failed();
         return;
       }
 
@@ -166,6 +167,7 @@ namespace Voyager_Download
 
       if (!m_boMain.TryParse(smBLEFW))
       {
+        OnLoad_Failed();
         return;
       }
 
@@ -193,6 +195,7 @@ namespace Voyager_Download
 
           if(!m_loMain.TryParse(smLang, smOverride))
           {
+            OnLoad_Failed();
             return;
           }
         }
@@ -202,6 +205,7 @@ namespace Voyager_Download
       // maximum.
       if(!m_loMain.FinaliseStructure())
       {
+        OnLoad_Failed();
         return;
       }
 
@@ -214,6 +218,15 @@ namespace Voyager_Download
       WinApi.TimeBeginPeriod(1);
 
       StartBackgroundWorker();
+    }
+
+    private void OnLoad_Failed()
+    {
+      m_nExitCode = 1;
+      if (!String.IsNullOrEmpty(m_strParameter))
+      {
+        this.Close();
+      }
     }
 
     /// <summary>
