@@ -3,7 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using Voyager;
 using Xunit;
 
@@ -28,6 +30,11 @@ namespace Voyager.Tests
 
         int Run(params string[] astrSettings)
         {
+            return Run(null, astrSettings);
+        }
+
+        int Run(Action<Process> actWhileRunning, string[] astrSettings)
+        {
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + m_strExe + "\" once");
             psi.UseShellExecute = false;
             psi.RedirectStandardError = true;
@@ -41,6 +48,7 @@ namespace Voyager.Tests
             {
                 p.ErrorDataReceived += (o, e) => { lock (sbUnit) sbUnit.AppendLine(e.Data); };
                 p.BeginErrorReadLine();
+                actWhileRunning?.Invoke(p);
                 if (!p.WaitForExit(120000))
                 {
                     p.Kill();
@@ -48,6 +56,43 @@ namespace Voyager.Tests
                 }
                 return p.ExitCode;
             }
+        }
+
+        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr pName);
+        [DllImport("libX11.so.6")] static extern IntPtr XDefaultRootWindow(IntPtr pDisplay);
+        [DllImport("libX11.so.6")] static extern int XQueryTree(IntPtr pDisplay, IntPtr w, out IntPtr wRoot, out IntPtr wParent, out IntPtr pChildren, out int nChildren);
+        [DllImport("libX11.so.6")] static extern int XFetchName(IntPtr pDisplay, IntPtr w, out IntPtr pName);
+        [DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr pDisplay, string strName, bool bOnlyIfExists);
+        [DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr pDisplay, IntPtr w, bool bPropagate, IntPtr nMask, long[] alEvent);
+        [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr pDisplay);
+
+        // Closes the program's window as a window manager does for a user: WM_DELETE_WINDOW
+        static void CloseWindow(Process p)
+        {
+            IntPtr pDisplay = XOpenDisplay(IntPtr.Zero);
+            IntPtr w = IntPtr.Zero;
+            while (w == IntPtr.Zero && !p.HasExited)
+            {
+                Thread.Sleep(100);
+                XQueryTree(pDisplay, XDefaultRootWindow(pDisplay), out _, out _, out IntPtr pChildren, out int nChildren);
+                for (int i = 0; i < nChildren; i++)
+                {
+                    IntPtr wChild = Marshal.ReadIntPtr(pChildren, i * IntPtr.Size);
+                    if (XFetchName(pDisplay, wChild, out IntPtr pName) != 0 && Marshal.PtrToStringAnsi(pName) == "Voyager_Download")
+                    {
+                        w = wChild;
+                    }
+                }
+            }
+            // XClientMessageEvent: type, serial, send_event, display, window, message_type, format, data
+            long[] alEvent = new long[24];
+            alEvent[0] = 33;
+            alEvent[4] = (long)w;
+            alEvent[5] = (long)XInternAtom(pDisplay, "WM_PROTOCOLS", false);
+            alEvent[6] = 32;
+            alEvent[7] = (long)XInternAtom(pDisplay, "WM_DELETE_WINDOW", false);
+            XSendEvent(pDisplay, w, false, IntPtr.Zero, alEvent);
+            XCloseDisplay(pDisplay);
         }
 
         Stream Resource(string strName)
@@ -93,6 +138,13 @@ namespace Voyager.Tests
             Assert.Equal(0, Run("VOYAGER_STUB_BLE=0"));
             Assert.True(File.Exists(Path.Combine(m_strDump, "clock.txt")));
             Assert.False(File.Exists(Path.Combine(m_strDump, "ble.bin")));
+        }
+
+        [Fact]
+        public void ClosingTheWindowWhileUpdatingFails()
+        {
+            Assert.Equal(1, Run(CloseWindow, new string[0]));
+            Assert.False(File.Exists(Path.Combine(m_strDump, "clock.txt")));
         }
 
         [Fact]
