@@ -328,12 +328,12 @@ int32_t HidP_GetCaps(void *pData, uint8_t *pCaps)
 /* The input report's one value: 64 vendor-defined bytes, as a 72-byte HIDP_VALUE_CAPS */
 int32_t HidP_GetValueCaps(int32_t nType, uint8_t *pCaps, int32_t *pnLength, void *pData)
 {
-    uint16_t auUsagePage[1] = { 0xFF00 }, auBits[2] = { 8, REPORT_SIZE - 1 };
+    uint16_t uUsagePage = 0xFF00, auBits[2] = { 8, REPORT_SIZE - 1 }; /* BitSize, ReportCount */
     if (*pnLength < 1) {
         return (int32_t)0xC0110007; /* HIDP_STATUS_BUFFER_TOO_SMALL */
     }
     memset(pCaps, 0, 72);
-    memcpy(pCaps, auUsagePage, 2);
+    memcpy(pCaps, &uUsagePage, 2);
     memcpy(pCaps + 18, auBits, 4);
     *pnLength = 1;
     return 0x00110000;
