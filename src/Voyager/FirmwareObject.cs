@@ -37,7 +37,7 @@ namespace Voyager
                     byte[] LineConvert = new byte[Line_buffer.Length];
                     for( int I = 1; I < Line_buffer.Length; I++ )
                     {
-                        tmp = (int) Line_buffer[I];
+                        tmp = Line_buffer[I];
                         tmp -= '0';
                         if( ( tmp ) > 9 )
                         {
@@ -53,20 +53,20 @@ namespace Voyager
                     }
 
                     // Byte Count
-                    int nByteCount = (int)( LineConvert[0] << 4) + (int) LineConvert[1];
+                    int nByteCount = ( LineConvert[0] << 4 ) + LineConvert[1];
                     if( Line_buffer.Length < 9 + nByteCount * 2 )
                     {
                         return( false );
                     }
                     // Address
-                    int nAddress = (int)( LineConvert[2] << 12 ) + (int)( LineConvert[3] << 8 ) + (int)( LineConvert[4] << 4 ) + (int)(LineConvert[5]);
+                    int nAddress = ( LineConvert[2] << 12 ) + ( LineConvert[3] << 8 ) + ( LineConvert[4] << 4 ) + LineConvert[5];
                     nAddress += addr_offset;
                     // Record Type
-                    int nRecordType = (int)( LineConvert[6] << 4 ) + (int) LineConvert[7];
+                    int nRecordType = ( LineConvert[6] << 4 ) + LineConvert[7];
 
                     for( int i= 0 ; i < nByteCount; i++)
                     {
-                        read_bytes[i] = (byte)( ( LineConvert[8 + i*2] << 4)+ (int)LineConvert[8+i*2+1]);
+                        read_bytes[i] = (byte)( ( LineConvert[8 + i*2] << 4)+ LineConvert[8+i*2+1]);
                     }
                 
                     if(nRecordType == 0x00)
@@ -108,8 +108,8 @@ namespace Voyager
                     }
                     else if (nRecordType == 0x04)
                     {
-                        addr_offset = (int) read_bytes[0] << 24;
-                        addr_offset += (int) read_bytes[1] << 16;
+                        addr_offset = read_bytes[0] << 24;
+                        addr_offset += read_bytes[1] << 16;
                     }
                 } // end while
             }
