@@ -111,7 +111,7 @@ namespace Voyager
 
                      for (UInt32 i = 0; i < nDataFieldByteCount; ++i)
                      {
-                        m_acMemory[(UInt32)(uDataFieldAddress - m_uProgramFlashBase) + i] = acBuffer[i];
+                        m_acMemory[uDataFieldAddress - m_uProgramFlashBase + i] = acBuffer[i];
                      }
                   }
                   break;
@@ -135,7 +135,7 @@ namespace Voyager
          if( m_uMaxAddress == 0 ) return false;
 
          // Rounds up to a multiple of 0x100; e.g. 0x1D0012F3 becomes 0x1D001300.
-         if( m_uMaxAddress % 0x100 != 0 ) m_uMaxAddress = (UInt32)((m_uMaxAddress / 0x100 + 1 ) * 0x100);
+         if( m_uMaxAddress % 0x100 != 0 ) m_uMaxAddress = (m_uMaxAddress / 0x100 + 1 ) * 0x100;
 
          return true;
       }
@@ -143,7 +143,7 @@ namespace Voyager
       public void GetUsableArea(out UInt32 uOffset, out UInt32 uLength, out UInt32 uStartAddress)
       {
          uOffset = m_uMainAppOffset;
-         uLength = (UInt32)(m_uMaxAddress - m_uProgramFlashBase - m_uMainAppOffset);
+         uLength = m_uMaxAddress - m_uProgramFlashBase - m_uMainAppOffset;
          uStartAddress = m_uProgramFlashBase;
       }
    }
