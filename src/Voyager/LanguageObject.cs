@@ -33,9 +33,9 @@ namespace Voyager {
         private class FontRangeUse {
             public int nStart;
             public int nEnd;
-            public FontRangeUse(int n2, int n3) {
-                nStart = n2;
-                nEnd = n3;
+            public FontRangeUse(int nStart, int nEnd) {
+                this.nStart = nStart;
+                this.nEnd = nEnd;
             }
         };
         /// <summary>
@@ -47,11 +47,11 @@ namespace Voyager {
             public FontObject.FontType nFontType;
             public Encoding encoding;
             public FontRangeUse[] aFontRanges;
-            public FontDescriptor(string s1, FontObject.FontType f1, Encoding e1, FontRangeUse[] afr1) {
-                strFilename = s1;
-                nFontType = f1;
-                encoding = e1;
-                aFontRanges = afr1;
+            public FontDescriptor(string strFilename, FontObject.FontType nFontType, Encoding encoding, FontRangeUse[] aFontRanges) {
+                this.strFilename = strFilename;
+                this.nFontType = nFontType;
+                this.encoding = encoding;
+                this.aFontRanges = aFontRanges;
             }
         };
         /// <summary>
