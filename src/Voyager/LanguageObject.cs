@@ -251,7 +251,7 @@ namespace Voyager {
             for (int i = 0; i < m_LANG_CHIPSIZE; i++) {
                 // 0xFF means an erased or unused byte. The glyph fill depends on this value to
                 // tell empty slots from filled ones, and unset pointer entries read as FF FF FF.
-                m_abData[i] = (byte)0xFF;
+                m_abData[i] = 0xFF;
             }
             int nSliceCount;
 
@@ -301,7 +301,7 @@ namespace Voyager {
                                 m_abData[nOffset + j + 1] = abCharacterStore[j];
                                 // The bottom half is written 16 bytes after the top half, whatever
                                 // the slice count, so both halves share one column index.
-                                m_abData[nOffset + j + 1 + 16] = abCharacterStore[j + 16];
+                                m_abData[nOffset + j + 1 + m_LANG_FONT_DOUBLE_MAXSLICE] = abCharacterStore[j + m_LANG_FONT_DOUBLE_MAXSLICE];
                             }
                         }
                     }
@@ -327,8 +327,7 @@ namespace Voyager {
                     fsOverride = new FileStream(strOverride, FileMode.Open);
                 }
 
-                bool bReturn = TryParse(fsLanguage, fsOverride);
-                return bReturn;
+                return TryParse(fsLanguage, fsOverride);
             }
             finally {
                 fsLanguage.Dispose();
@@ -702,12 +701,10 @@ namespace Voyager {
                                     sod.m_alstrUnitStrings.Add(strSensorUnit);
                                 }
                                 else if (0 == string.Compare(strCommand, "GeneralString", true)) {
-                                    string strTemp= strLine.Substring(nEqual+1);
-                                    sod.m_strGeneralString = strTemp;
+                                    sod.m_strGeneralString = strLine.Substring(nEqual+1);
                                 }
                                 else if (0 == string.Compare(strCommand, "Range", true)) {
-                                    string strTemp= strLine.Substring(nEqual+1);
-                                    sod.m_alstrRangestrings.Add(strTemp);
+                                    sod.m_alstrRangestrings.Add(strLine.Substring(nEqual+1));
                                 }
                             }
                         }
@@ -891,9 +888,7 @@ namespace Voyager {
                     foreach (int n in sod.m_alnSensorIDs) {
                         int nIndex = alSensorIDs.IndexOf(n);
                         if (nIndex >= 0) {
-                            int nTemp;
-                            nTemp = (int)alNumSensors[nIndex];
-                            alNumSensors[nIndex] = nTemp + 1;
+                            alNumSensors[nIndex] = (int)alNumSensors[nIndex] + 1;
                         }
                         else {
                             alSensorIDs.Add(n);
@@ -979,7 +974,7 @@ namespace Voyager {
             m_abData[m_LANG_CHIP_NUM_LANGUAGES] = (byte)m_nNumLanguages;
 
             // Update the programmed flag
-            m_abData[(int)m_LANG_CHIP_PROGRAMMED] = 0x00;    // 0xFF = Not Programmed, 0x00 = Programmed
+            m_abData[m_LANG_CHIP_PROGRAMMED] = 0x00;    // 0xFF = Not Programmed, 0x00 = Programmed
 
             return true;
         }
