@@ -1301,7 +1301,7 @@ namespace Voyager_Download
 
     private bool ProgramBLE(BackgroundWorker bwWorker, int nProgressOffset, UInt32 uOffset, UInt32 uLength, UInt32 uStartAddress, ref byte[] abData)
     {
-      byte[] abData2 = new byte[16];
+      byte[] abPT = new byte[16];
       UInt32 i;
 
       int nPtr;
@@ -1322,10 +1322,10 @@ namespace Voyager_Download
 
       // Start the firmware flash
       // <1,240> Erase all the user space
-      abData2[0] = 1;
-      abData2[1] = 240;
+      abPT[0] = 1;
+      abPT[1] = 240;
 
-      if (!BLEModule_SendPassThrough(ref abData2))
+      if (!BLEModule_SendPassThrough(ref abPT))
       {
         return false;
       }
@@ -1337,13 +1337,13 @@ namespace Voyager_Download
         if (i % 2048 == 0)
         {
           // Set the address pointer
-          abData2[0] = 5;
-          abData2[1] = 241;
-          abData2[2] = (byte)(i / 256 / 256 / 256);
-          abData2[3] = (byte)(i / 256 / 256);
-          abData2[4] = (byte)(i / 256);
-          abData2[5] = (byte)i;
-          if (!BLEModule_SendPassThrough(ref abData2))
+          abPT[0] = 5;
+          abPT[1] = 241;
+          abPT[2] = (byte)(i / 256 / 256 / 256);
+          abPT[3] = (byte)(i / 256 / 256);
+          abPT[4] = (byte)(i / 256);
+          abPT[5] = (byte)i;
+          if (!BLEModule_SendPassThrough(ref abPT))
           {
             return false;
           }
@@ -1366,17 +1366,17 @@ namespace Voyager_Download
 
           // Byte 0 is the length of what follows: command, offset, count, then n data bytes, so n
           // + 3.
-          abData2[0] = (byte)(n + 3);
-          abData2[1] = 242;
-          abData2[2] = (byte)j;
-          abData2[3] = (byte)n;
+          abPT[0] = (byte)(n + 3);
+          abPT[1] = 242;
+          abPT[2] = (byte)j;
+          abPT[3] = (byte)n;
           for (int l = 0; l < n; l++)
           {
-            abData2[4 + l] = abData[nPtr++];
-            uCalcChecksum += abData2[4 + l];
+            abPT[4 + l] = abData[nPtr++];
+            uCalcChecksum += abPT[4 + l];
           }
 
-          if (!BLEModule_SendPassThrough(ref abData2))
+          if (!BLEModule_SendPassThrough(ref abPT))
           {
             return false;
           }
@@ -1387,13 +1387,13 @@ namespace Voyager_Download
         // Could generate a new per-block checksum here, but we don't have a calculator for it
 
         // Program
-        abData2[0] = 5;
-        abData2[1] = 243;
-        abData2[2] = (byte)(i / 256 / 256 / 256);
-        abData2[3] = (byte)(i / 256 / 256);
-        abData2[4] = (byte)(i / 256);
-        abData2[5] = (byte)i;
-        if (!BLEModule_SendPassThrough(ref abData2))
+        abPT[0] = 5;
+        abPT[1] = 243;
+        abPT[2] = (byte)(i / 256 / 256 / 256);
+        abPT[3] = (byte)(i / 256 / 256);
+        abPT[4] = (byte)(i / 256);
+        abPT[5] = (byte)i;
+        if (!BLEModule_SendPassThrough(ref abPT))
         {
           return false;
         }
@@ -1406,15 +1406,15 @@ namespace Voyager_Download
       UInt32 uGetChecksum;
 
       // Read the checksum of the data transferred
-      abData2[0] = 1;
-      abData2[1] = 244;
-      if (!BLEModule_SendPassThrough(ref abData2))
+      abPT[0] = 1;
+      abPT[1] = 244;
+      if (!BLEModule_SendPassThrough(ref abPT))
       {
         return false;
       }
 
       // Compared with the unsigned sum of every data byte sent; both wrap at 2^32.
-      uGetChecksum = (UInt32)(abData2[2] * 256 * 256 * 256) + (UInt32)(abData2[3] * 256 * 256) + (UInt32)(abData2[4] * 256) + (UInt32)(abData2[5]);
+      uGetChecksum = (UInt32)(abPT[2] * 256 * 256 * 256) + (UInt32)(abPT[3] * 256 * 256) + (UInt32)(abPT[4] * 256) + (UInt32)(abPT[5]);
 
       if (uCalcChecksum != uGetChecksum)
       {
@@ -1443,7 +1443,7 @@ namespace Voyager_Download
     /// It returns a response, or false if the transaction did not succeed.
     /// buf needs to be big enough for the largest response.
     ///</summary>
-    private bool Serial(byte[] buf, int a, int nToReceive)
+    private bool Serial(byte[] buf, int nToSend, int nToReceive)
     {
       // PC Sends a request that looks like this
 
@@ -1462,21 +1462,21 @@ namespace Voyager_Download
         return false;
       }
 
-      byte[] abBuf2;
+      byte[] abReport;
       int n = 0;
       int nThisRead;
       int nRemaining;
 
       do
       {
-        if (!m_HIDDevice.ReadHIDPIC2IpReport(out abBuf2))
+        if (!m_HIDDevice.ReadHIDPIC2IpReport(out abReport))
         {
           return false;
         }
 
-        nThisRead = abBuf2[3];
-        nRemaining = ((abBuf2[1] * 256) + abBuf2[2]);
-        Array.Copy(abBuf2, 4, buf, n, nThisRead);
+        nThisRead = abReport[3];
+        nRemaining = ((abReport[1] * 256) + abReport[2]);
+        Array.Copy(abReport, 4, buf, n, nThisRead);
         n += nThisRead;
 
       } while (nRemaining > nThisRead);
