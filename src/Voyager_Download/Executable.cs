@@ -699,7 +699,7 @@ namespace Voyager_Download
       // Get the number of bytes to program
       int nNumBytesToProgram;
 
-      nNumBytesToProgram = (int)m_foMain.GetLength();
+      nNumBytesToProgram = m_foMain.GetLength();
 
       // Data goes out in 32-byte frames, so a length that is not a multiple of 64 is refused
       // before anything is sent.
@@ -1008,7 +1008,7 @@ namespace Voyager_Download
         }
 
         i += 256;
-        bwWorker.ReportProgress(nProgressOffset + (int)i);
+        bwWorker.ReportProgress(nProgressOffset + i);
       } while (i < nBytesToSend);
 
       // Finish the write off by resetting the pointer
@@ -1037,9 +1037,7 @@ namespace Voyager_Download
     {
 
       // Only the last two digits of the year are sent, as BCD.
-      DateTime dtNow = new DateTime();
-
-      dtNow = DateTime.Now;
+      DateTime dtNow = DateTime.Now;
 
       // Update the date
       m_abBuf[0] = 66;
