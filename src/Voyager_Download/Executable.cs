@@ -242,7 +242,6 @@ namespace Voyager_Download
     {
       Assembly asm;
       String strQuery=null;
-      Stream smResource;
 
       asm = Assembly.GetExecutingAssembly();
 
@@ -258,9 +257,7 @@ namespace Voyager_Download
         }
       }
       
-      smResource = asm.GetManifestResourceStream(strQuery);
-
-      return smResource;
+      return asm.GetManifestResourceStream(strQuery);
     }
 
 
